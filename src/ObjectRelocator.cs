@@ -208,8 +208,8 @@ namespace ObjectRelocator
             }
             treeview.Nodes.Add(machine);
 
-            // Only machine, scenery, collection and obstacle groups are built, so the Light and
-            // Sound Scenery cases further down are never reached from this tree.
+            // Every group that the selection lookups and Add know is built, Light and Sound
+            // Scenery among them.
             TreeNode scenery = new TreeNode("Scenery");
             foreach (core.H2.scnr.Scenery_Placement_Layout s in scenario.Scenery_Placement.Chunks)
             {
@@ -239,6 +239,26 @@ namespace ObjectRelocator
                 obstacle.Nodes.Add(t);
             }
             treeview.Nodes.Add(obstacle);
+
+            TreeNode light = new TreeNode("Light");
+            foreach (core.H2.scnr.Light_Placement_Layout l in scenario.Light_Placement.Chunks)
+            {
+                core.H2.scnr.Light_Palette_Layout p = (core.H2.scnr.Light_Palette_Layout)scenario.Light_Palette.Chunks[(int)l.Light_Chunk__Number_.Value];
+                string text = l.Chunk_Number + ". " + p.Light_0.TagName;
+                TreeNode t = new TreeNode(text);
+                light.Nodes.Add(t);
+            }
+            treeview.Nodes.Add(light);
+
+            TreeNode soundscenery = new TreeNode("Sound Scenery");
+            foreach (core.H2.scnr.Sound_Scenery_Placement_Layout s in scenario.Sound_Scenery_Placement.Chunks)
+            {
+                core.H2.scnr.Sound_Scenery_Palette_Layout p = (core.H2.scnr.Sound_Scenery_Palette_Layout)scenario.Sound_Scenery_Palette.Chunks[(int)s.palette_index.Value];
+                string text = s.Chunk_Number + ". " + p.Sound_Scenery_0.TagName;
+                TreeNode t = new TreeNode(text);
+                soundscenery.Nodes.Add(t);
+            }
+            treeview.Nodes.Add(soundscenery);
 
         }
 
