@@ -163,13 +163,14 @@ namespace ObjectRelocator.Tests
         }
 
         [Fact]
-        public void AddReusesThePaletteEntryOfTheSameTag()
+        public void AddReusesThePaletteEntryOfTheSameTagEachTime()
         {
             LoadSource();
             Add("Scenery", 0);
+            Add("Scenery", 0);
 
             Assert.Equal(1, Target.Scenery_Palette.ChunkCount);
-            Assert.Equal(0, Target.GetSceneryPlacementChunk(1).Scenery_Chunk__Number_.Value);
+            Assert.Equal(new[] { @"0. objects\scenery\rock\rock", @"1. objects\scenery\rock\rock", @"2. objects\scenery\rock\rock" }, Children(Field<TreeView>("treeView2"), "Scenery"));
             Assert.Empty(Field<List<core.MetaInterface>>("list"));
         }
 

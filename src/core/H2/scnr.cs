@@ -4,7 +4,9 @@ namespace core.H2
 {
     /// <summary>
     /// The top chunk of a scenario tag: the blocks that the window reads and edits. Each lookup
-    /// takes a placement index; a palette lookup returns the entry that placement points at.
+    /// takes a placement index; a placement lookup returns a copy, so editing it before it is
+    /// added leaves this scenario as it was, and a palette lookup returns the entry that the
+    /// placement points at.
     /// </summary>
     public class scnr : TagBlockLayout
     {
@@ -25,7 +27,7 @@ namespace core.H2
 
         public Machine_Placement_Layout GetMachinePlacementChunk(int index)
         {
-            return (Machine_Placement_Layout)Machine_Placement.GetChunk(index);
+            return (Machine_Placement_Layout)Machine_Placement.GetChunk(index).Copy();
         }
 
         public Machine_Palette_Layout GetMachinePaletteChunk(int index)
@@ -35,7 +37,7 @@ namespace core.H2
 
         public Scenery_Placement_Layout GetSceneryPlacementChunk(int index)
         {
-            return (Scenery_Placement_Layout)Scenery_Placement.GetChunk(index);
+            return (Scenery_Placement_Layout)Scenery_Placement.GetChunk(index).Copy();
         }
 
         public Scenery_Palette_Layout GetSceneryPaletteChunk(int index)
@@ -50,7 +52,7 @@ namespace core.H2
 
         public Obstacle_Placement_Layout GetObstaclePlacementChunk(int index)
         {
-            return (Obstacle_Placement_Layout)Obstacle_Placement.GetChunk(index);
+            return (Obstacle_Placement_Layout)Obstacle_Placement.GetChunk(index).Copy();
         }
 
         public Obstacle_Palette_Layout GetObstaclePaletteChunk(int index)
@@ -65,7 +67,7 @@ namespace core.H2
 
         public Light_Placement_Layout GetLightPlacementChunk(int index)
         {
-            return (Light_Placement_Layout)Light_Placement.GetChunk(index);
+            return (Light_Placement_Layout)Light_Placement.GetChunk(index).Copy();
         }
 
         public Light_Palette_Layout GetLightPaletteChunk(int index)
@@ -75,7 +77,7 @@ namespace core.H2
 
         public Sound_Scenery_Placement_Layout GetSoundSceneryPlacementChunk(int index)
         {
-            return (Sound_Scenery_Placement_Layout)Sound_Scenery_Placement.GetChunk(index);
+            return (Sound_Scenery_Placement_Layout)Sound_Scenery_Placement.GetChunk(index).Copy();
         }
 
         public Sound_Scenery_Palette_Layout GetSoundSceneryPaletteChunk(int index)
