@@ -30,10 +30,15 @@ namespace ObjectRelocator
         private core.MetaInterface mi;
         private List<core.MetaInterface> list;
         /// <summary>
-        /// Tag paths already loaded as dependencies, so a tag reached from several places is loaded
-        /// once and the dependency walk ends on cycles.
+        /// Tag paths already loaded, palette tags and dependencies, so a tag reached from several
+        /// places is loaded once and the dependency walk ends on cycles.
         /// </summary>
         private List<string> addedfilepaths;
+        /// <summary>
+        /// The map's device group index of each device group of the loaded scenario already added,
+        /// so machines that share a group there share it in the map too.
+        /// </summary>
+        private Dictionary<short, short> addedgroups;
         #endregion
 
         #region Generated
@@ -184,6 +189,7 @@ namespace ObjectRelocator
             core.DecompiledTagInterface meta = new core.DecompiledTagInterface(openFileDialog1.FileName, core.Map.HaloVersionEnum.MCC, false);
             loadedscenario = (core.H2.scnr)((core.MetaInterface)meta).Header.GetChunk(0);
             LoadTreeView(treeView1, loadedscenario);
+            addedgroups = new Dictionary<short, short>();
         }
 
         /// <summary>
@@ -343,7 +349,8 @@ namespace ObjectRelocator
                 case "Collection":
                     {
                         // Collections carry their tag reference inline, so they are appended with
-                        // no palette remapping.
+                        // no palette remapping; their tag is loaded like a dependency.
+                        LoadDependency(((core.H2.scnr.Netgame_Equipment_Layout)layout).Collection_0.Ident);
                         currentscenario.Netgame_Equipment.AddChunk(layout);
                     }
                     break;
@@ -375,6 +382,7 @@ namespace ObjectRelocator
                             // The palette tag itself is queued for the build as well as the tags
                             // it refers to.
                             list.Add(dmeta);
+                            addedfilepaths.Add(tagpath);
 
                             // grab meta dependencies for the new tagblock
                             RecursivelyLoadDecompiledMetas(dmeta.Header);
@@ -411,6 +419,7 @@ namespace ObjectRelocator
                             string tagpath = core.Tag_Layouts.GetFullTagPath(((core.H2.scnr.Scenery_Palette_Layout)palette).Scenery_0.TagName, ((core.H2.scnr.Scenery_Palette_Layout)palette).Scenery_0.TagType, core.Map.HaloVersionEnum.MCC);
                             core.DecompiledTagInterface dmeta = new core.DecompiledTagInterface(tagpath, core.Map.HaloVersionEnum.MCC, false);
                             list.Add(dmeta);
+                            addedfilepaths.Add(tagpath);
 
                             // grab meta dependencies for the new tagblock
                             RecursivelyLoadDecompiledMetas(dmeta.Header);
@@ -446,13 +455,18 @@ namespace ObjectRelocator
                             string tagpath = core.Tag_Layouts.GetFullTagPath(((core.H2.scnr.Machine_Palette_Layout)palette).Machine_0.TagName, ((core.H2.scnr.Machine_Palette_Layout)palette).Machine_0.TagType, core.Map.HaloVersionEnum.MCC);
                             core.DecompiledTagInterface dmeta = new core.DecompiledTagInterface(tagpath, core.Map.HaloVersionEnum.MCC, false);
                             list.Add(dmeta);
+                            addedfilepaths.Add(tagpath);
 
                             // grab meta dependencies for the new tagblock
                             RecursivelyLoadDecompiledMetas(dmeta.Header);
                         }
 
+                        // a device group that an earlier add brought is shared, with the control
+                        // that came with it
+                        if (l.Device_Group_Chunk__Number_.Value != -1 && addedgroups.ContainsKey(l.Device_Group_Chunk__Number_.Value))
+                            l.Device_Group_Chunk__Number_.Value = addedgroups[l.Device_Group_Chunk__Number_.Value];
                         // grab the device group chunk if the object has one
-                        if (l.Device_Group_Chunk__Number_.Value != -1)
+                        else if (l.Device_Group_Chunk__Number_.Value != -1)
                         {
                             // Kept to find the source control placements that share this machine's
                             // device group.
@@ -466,9 +480,11 @@ namespace ObjectRelocator
                             // The group was just appended, so its index is the new count minus
                             // one; with 3 groups before the append it is 3.
                             l.Device_Group_Chunk__Number_.Value = (short)(currentscenario.Device_Groups.ChunkCount - 1);
+                            addedgroups[oldgroup] = l.Device_Group_Chunk__Number_.Value;
 
-                            // now search control tags with our data of same device id, close the loop
-                            foreach (core.H2.scnr.Control_Placement_Layout cp in loadedscenario.Control_Placement.Chunks)
+                            // now search control tags with our data of same device id, close the loop;
+                            // copies, so the edits below leave the loaded scenario as it was
+                            foreach (core.H2.scnr.Control_Placement_Layout cp in loadedscenario.Control_Placement.Chunks.ConvertAll(c => c.Copy()))
                             {
                                 if (cp.Device_Group_Chunk__Number_.Value == oldgroup)
                                 {
@@ -499,6 +515,7 @@ namespace ObjectRelocator
                                         string tagpath = core.Tag_Layouts.GetFullTagPath(containedpalette.Control_0.TagName, containedpalette.Control_0.TagType, core.Map.HaloVersionEnum.MCC);
                                         core.DecompiledTagInterface dmeta = new core.DecompiledTagInterface(tagpath, core.Map.HaloVersionEnum.MCC, false);
                                         list.Add(dmeta);
+                                        addedfilepaths.Add(tagpath);
 
                                         // grab meta dependencies for the new tagblock
                                         RecursivelyLoadDecompiledMetas(dmeta.Header);
@@ -543,6 +560,7 @@ namespace ObjectRelocator
                             string tagpath = core.Tag_Layouts.GetFullTagPath(((core.H2.scnr.Light_Palette_Layout)palette).Light_0.TagName, ((core.H2.scnr.Light_Palette_Layout)palette).Light_0.TagType, core.Map.HaloVersionEnum.MCC);
                             core.DecompiledTagInterface dmeta = new core.DecompiledTagInterface(tagpath, core.Map.HaloVersionEnum.MCC, false);
                             list.Add(dmeta);
+                            addedfilepaths.Add(tagpath);
 
                             // grab meta dependencies for the new tagblock
                             RecursivelyLoadDecompiledMetas(dmeta.Header);
@@ -574,6 +592,7 @@ namespace ObjectRelocator
                             string tagpath = core.Tag_Layouts.GetFullTagPath(((core.H2.scnr.Sound_Scenery_Palette_Layout)palette).Sound_Scenery_0.TagName, ((core.H2.scnr.Sound_Scenery_Palette_Layout)palette).Sound_Scenery_0.TagType, core.Map.HaloVersionEnum.MCC);
                             core.DecompiledTagInterface dmeta = new core.DecompiledTagInterface(tagpath, core.Map.HaloVersionEnum.MCC, false);
                             list.Add(dmeta);
+                            addedfilepaths.Add(tagpath);
 
                             // grab meta dependencies for the new tagblock
                             RecursivelyLoadDecompiledMetas(dmeta.Header);
@@ -593,10 +612,11 @@ namespace ObjectRelocator
 
         /// <summary>
         /// Appends the scenario meta last and builds with every tag collected since the form
-        /// opened. Each click appends it again.
+        /// opened. Each click moves it to the end, so it is handed over once.
         /// </summary>
         private void build_Click(object sender, EventArgs e)
         {
+            list.Remove(mi);
             list.Add(mi);
             core.Builder.Builder builder = new core.Builder.Builder(map);
             builder.Build(list, true);
@@ -610,6 +630,9 @@ namespace ObjectRelocator
         {
             Stack<core.TagInterface.TagBlock> blocks = new Stack<core.TagInterface.TagBlock>();
             blocks.Push(tagblock);
+            // The window takes no clicks while tags load, so DoEvents starts no Add or Build halfway.
+            bool enabled = Enabled;
+            Enabled = false;
 
             while (blocks.Count > 0)
             {
@@ -630,6 +653,7 @@ namespace ObjectRelocator
                             blocks.Push((core.TagInterface.TagBlock)obj);
                     }
             }
+            Enabled = enabled;
         }
 
         /// <summary>

@@ -140,7 +140,7 @@ namespace ObjectRelocator.Tests
         {
             LoadSource();
             TreeView source = Field<TreeView>("treeView1");
-            Assert.Equal(new[] { @"0. objects\machines\door\door" }, Children(source, "Machine"));
+            Assert.Equal(new[] { @"0. objects\machines\door\door", @"1. objects\machines\door\door" }, Children(source, "Machine"));
             Assert.Equal(new[] { @"0. objects\scenery\rock\rock", @"1. objects\scenery\tree\tree" }, Children(source, "Scenery"));
             Assert.Equal(new[] { @"0. sound\ambient\wind\wind" }, Children(source, "Sound Scenery"));
 
@@ -185,6 +185,7 @@ namespace ObjectRelocator.Tests
             Assert.True(Add(group, 0));
 
             Assert.Equal(shown, Children(Field<TreeView>("treeView2"), group).Last());
+            Assert.Contains(Field<List<core.MetaInterface>>("list"), m => shown.EndsWith(m.TagName));
             TagBlockLayout added = Target.Fields.OfType<TagBlock>().Single(b => b.Name == block).Chunks.Last();
             Assert.All(added.OfType<ShortValue>().Where(f => f.Name.StartsWith("bsp")), f => Assert.Equal(0, f.Value));
         }
@@ -207,6 +208,20 @@ namespace ObjectRelocator.Tests
             Assert.Equal(0, control.bsp_index_1.Value);
             Assert.Equal(@"objects\controls\switch\switch", Target.GetControlPaletteChunk(0).Control_0.TagName);
             Assert.Equal(new[] { "mach", "ctrl" }, Field<List<core.MetaInterface>>("list").Select(m => m.TagType));
+        }
+
+        [Fact]
+        public void AddOfMachinesBringsEachDeviceGroupOnceWithItsOwnControl()
+        {
+            LoadSource();
+            Add("Machine", 1);
+            Add("Machine", 0);
+            Add("Machine", 0);
+
+            Assert.Equal(new[] { "gate", "lift", "door_group" }, Target.Device_Groups.Chunks.Select(g => g.OfType<TextValue>().Single().Text));
+            Assert.Equal(new short[] { 1, 2, 2 }, Target.Machine_Placement.Chunks.Select(m => ((core.H2.scnr.Machine_Placement_Layout)m).Device_Group_Chunk__Number_.Value));
+            Assert.Equal(new short[] { 1, 2 }, Target.Control_Placement.Chunks.Select(c => ((core.H2.scnr.Control_Placement_Layout)c).Device_Group_Chunk__Number_.Value));
+            Assert.Equal(@"objects\controls\switch\switch", Target.GetControlPaletteChunk(1).Control_0.TagName);
         }
 
         [Fact]
@@ -241,6 +256,8 @@ namespace ObjectRelocator.Tests
             LoadSource();
             Add("Scenery", 1);
             Field<Button>("build").PerformClick();
+            Field<Button>("build").PerformClick();
+            Assert.Single(Field<List<core.MetaInterface>>("list"), m => m.TagType == "scnr");
             window.Dispose();
             Open();
 

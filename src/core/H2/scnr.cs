@@ -47,7 +47,7 @@ namespace core.H2
 
         public Netgame_Equipment_Layout GetCollection(int index)
         {
-            return (Netgame_Equipment_Layout)Netgame_Equipment.GetChunk(index);
+            return (Netgame_Equipment_Layout)Netgame_Equipment.GetChunk(index).Copy();
         }
 
         public Obstacle_Placement_Layout GetObstaclePlacementChunk(int index)
