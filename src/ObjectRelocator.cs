@@ -463,7 +463,7 @@ namespace ObjectRelocator
 
                         // a device group that an earlier add brought is shared, with the control
                         // that came with it
-                        if (l.Device_Group_Chunk__Number_.Value != -1 && addedgroups.ContainsKey(l.Device_Group_Chunk__Number_.Value))
+                        if (addedgroups.ContainsKey(l.Device_Group_Chunk__Number_.Value))
                             l.Device_Group_Chunk__Number_.Value = addedgroups[l.Device_Group_Chunk__Number_.Value];
                         // grab the device group chunk if the object has one
                         else if (l.Device_Group_Chunk__Number_.Value != -1)
