@@ -171,7 +171,7 @@ namespace ObjectRelocator
             // The map's scenario is read as the meta at index 3, and its first header chunk holds
             // the scenario blocks edited here.
             core.Meta meta = new core.Meta(3, ref map);
-            currentscenario = (core.H2.scnr)((core.MetaInterface)meta.Interface).Header.GetChunk(0);
+            currentscenario = (core.H2.scnr)meta.Interface.Header.GetChunk(0);
 
             LoadTreeView(treeView2, currentscenario);
             // Kept so the build can include the edited scenario together with the copied tags.
@@ -187,7 +187,7 @@ namespace ObjectRelocator
                 return;
 
             core.DecompiledTagInterface meta = new core.DecompiledTagInterface(openFileDialog1.FileName, core.Map.HaloVersionEnum.MCC, false);
-            loadedscenario = (core.H2.scnr)((core.MetaInterface)meta).Header.GetChunk(0);
+            loadedscenario = (core.H2.scnr)meta.Header.GetChunk(0);
             LoadTreeView(treeView1, loadedscenario);
             addedgroups = new Dictionary<short, short>();
         }
@@ -207,7 +207,7 @@ namespace ObjectRelocator
             {
                 // The palette index is used directly; a placement whose index falls outside the
                 // palette throws here.
-                core.H2.scnr.Machine_Palette_Layout p = (core.H2.scnr.Machine_Palette_Layout)scenario.Machine_Palette.Chunks[(int)m.Palette_Chunk__Number_.Value];
+                core.H2.scnr.Machine_Palette_Layout p = (core.H2.scnr.Machine_Palette_Layout)scenario.Machine_Palette.Chunks[m.Palette_Chunk__Number_.Value];
                 string text = m.Chunk_Number + ". " + p.Machine_0.TagName;
                 TreeNode t = new TreeNode(text);
                 machine.Nodes.Add(t);
@@ -219,7 +219,7 @@ namespace ObjectRelocator
             TreeNode scenery = new TreeNode("Scenery");
             foreach (core.H2.scnr.Scenery_Placement_Layout s in scenario.Scenery_Placement.Chunks)
             {
-                core.H2.scnr.Scenery_Palette_Layout p = (core.H2.scnr.Scenery_Palette_Layout)scenario.Scenery_Palette.Chunks[(int)s.Scenery_Chunk__Number_.Value];
+                core.H2.scnr.Scenery_Palette_Layout p = (core.H2.scnr.Scenery_Palette_Layout)scenario.Scenery_Palette.Chunks[s.Scenery_Chunk__Number_.Value];
                 string text = s.Chunk_Number + ". " + p.Scenery_0.TagName;
                 TreeNode t = new TreeNode(text);
                 scenery.Nodes.Add(t);
@@ -239,7 +239,7 @@ namespace ObjectRelocator
             TreeNode obstacle = new TreeNode("Obstacle");
             foreach (core.H2.scnr.Obstacle_Placement_Layout o in scenario.Obstacle_Placement.Chunks)
             {
-                core.H2.scnr.Obstacle_Palette_Layout p = (core.H2.scnr.Obstacle_Palette_Layout)scenario.Obstacle_Palette.Chunks[(int)o.Palette_Chunk__Number_.Value];
+                core.H2.scnr.Obstacle_Palette_Layout p = (core.H2.scnr.Obstacle_Palette_Layout)scenario.Obstacle_Palette.Chunks[o.Palette_Chunk__Number_.Value];
                 string text = o.Chunk_Number + ". " + p.Obstacle_0.TagName;
                 TreeNode t = new TreeNode(text);
                 obstacle.Nodes.Add(t);
@@ -249,7 +249,7 @@ namespace ObjectRelocator
             TreeNode light = new TreeNode("Light");
             foreach (core.H2.scnr.Light_Placement_Layout l in scenario.Light_Placement.Chunks)
             {
-                core.H2.scnr.Light_Palette_Layout p = (core.H2.scnr.Light_Palette_Layout)scenario.Light_Palette.Chunks[(int)l.Light_Chunk__Number_.Value];
+                core.H2.scnr.Light_Palette_Layout p = (core.H2.scnr.Light_Palette_Layout)scenario.Light_Palette.Chunks[l.Light_Chunk__Number_.Value];
                 string text = l.Chunk_Number + ". " + p.Light_0.TagName;
                 TreeNode t = new TreeNode(text);
                 light.Nodes.Add(t);
@@ -259,7 +259,7 @@ namespace ObjectRelocator
             TreeNode soundscenery = new TreeNode("Sound Scenery");
             foreach (core.H2.scnr.Sound_Scenery_Placement_Layout s in scenario.Sound_Scenery_Placement.Chunks)
             {
-                core.H2.scnr.Sound_Scenery_Palette_Layout p = (core.H2.scnr.Sound_Scenery_Palette_Layout)scenario.Sound_Scenery_Palette.Chunks[(int)s.palette_index.Value];
+                core.H2.scnr.Sound_Scenery_Palette_Layout p = (core.H2.scnr.Sound_Scenery_Palette_Layout)scenario.Sound_Scenery_Palette.Chunks[s.palette_index.Value];
                 string text = s.Chunk_Number + ". " + p.Sound_Scenery_0.TagName;
                 TreeNode t = new TreeNode(text);
                 soundscenery.Nodes.Add(t);
@@ -473,7 +473,7 @@ namespace ObjectRelocator
                             short oldgroup = l.Device_Group_Chunk__Number_.Value;
 
                             // get the device group chunk
-                            core.H2.scnr.Device_Groups_Layout dg = (core.H2.scnr.Device_Groups_Layout)loadedscenario.Device_Groups.Chunks[(int)l.Device_Group_Chunk__Number_.Value];
+                            core.H2.scnr.Device_Groups_Layout dg = (core.H2.scnr.Device_Groups_Layout)loadedscenario.Device_Groups.Chunks[l.Device_Group_Chunk__Number_.Value];
 
                             // add our device group to the device group block
                             currentscenario.Device_Groups.AddChunk(dg);
