@@ -208,9 +208,7 @@ namespace ObjectRelocator
                 // The palette index is used directly; a placement whose index falls outside the
                 // palette throws here.
                 core.H2.scnr.Machine_Palette_Layout p = (core.H2.scnr.Machine_Palette_Layout)scenario.Machine_Palette.Chunks[m.Palette_Chunk__Number_.Value];
-                string text = m.Chunk_Number + ". " + p.Machine_0.TagName;
-                TreeNode t = new TreeNode(text);
-                machine.Nodes.Add(t);
+                machine.Nodes.Add(m.Chunk_Number + ". " + p.Machine_0.TagName);
             }
             treeview.Nodes.Add(machine);
 
@@ -220,9 +218,7 @@ namespace ObjectRelocator
             foreach (core.H2.scnr.Scenery_Placement_Layout s in scenario.Scenery_Placement.Chunks)
             {
                 core.H2.scnr.Scenery_Palette_Layout p = (core.H2.scnr.Scenery_Palette_Layout)scenario.Scenery_Palette.Chunks[s.Scenery_Chunk__Number_.Value];
-                string text = s.Chunk_Number + ". " + p.Scenery_0.TagName;
-                TreeNode t = new TreeNode(text);
-                scenery.Nodes.Add(t);
+                scenery.Nodes.Add(s.Chunk_Number + ". " + p.Scenery_0.TagName);
             }
             treeview.Nodes.Add(scenery);
 
@@ -230,9 +226,7 @@ namespace ObjectRelocator
             TreeNode collection = new TreeNode("Collection");
             foreach (core.H2.scnr.Netgame_Equipment_Layout c in scenario.Netgame_Equipment.Chunks)
             {
-                string text = c.Chunk_Number + ". " + c.Collection_0.TagName;
-                TreeNode t = new TreeNode(text);
-                collection.Nodes.Add(t);
+                collection.Nodes.Add(c.Chunk_Number + ". " + c.Collection_0.TagName);
             }
             treeview.Nodes.Add(collection);
 
@@ -240,9 +234,7 @@ namespace ObjectRelocator
             foreach (core.H2.scnr.Obstacle_Placement_Layout o in scenario.Obstacle_Placement.Chunks)
             {
                 core.H2.scnr.Obstacle_Palette_Layout p = (core.H2.scnr.Obstacle_Palette_Layout)scenario.Obstacle_Palette.Chunks[o.Palette_Chunk__Number_.Value];
-                string text = o.Chunk_Number + ". " + p.Obstacle_0.TagName;
-                TreeNode t = new TreeNode(text);
-                obstacle.Nodes.Add(t);
+                obstacle.Nodes.Add(o.Chunk_Number + ". " + p.Obstacle_0.TagName);
             }
             treeview.Nodes.Add(obstacle);
 
@@ -250,9 +242,7 @@ namespace ObjectRelocator
             foreach (core.H2.scnr.Light_Placement_Layout l in scenario.Light_Placement.Chunks)
             {
                 core.H2.scnr.Light_Palette_Layout p = (core.H2.scnr.Light_Palette_Layout)scenario.Light_Palette.Chunks[l.Light_Chunk__Number_.Value];
-                string text = l.Chunk_Number + ". " + p.Light_0.TagName;
-                TreeNode t = new TreeNode(text);
-                light.Nodes.Add(t);
+                light.Nodes.Add(l.Chunk_Number + ". " + p.Light_0.TagName);
             }
             treeview.Nodes.Add(light);
 
@@ -260,9 +250,7 @@ namespace ObjectRelocator
             foreach (core.H2.scnr.Sound_Scenery_Placement_Layout s in scenario.Sound_Scenery_Placement.Chunks)
             {
                 core.H2.scnr.Sound_Scenery_Palette_Layout p = (core.H2.scnr.Sound_Scenery_Palette_Layout)scenario.Sound_Scenery_Palette.Chunks[s.palette_index.Value];
-                string text = s.Chunk_Number + ". " + p.Sound_Scenery_0.TagName;
-                TreeNode t = new TreeNode(text);
-                soundscenery.Nodes.Add(t);
+                soundscenery.Nodes.Add(s.Chunk_Number + ". " + p.Sound_Scenery_0.TagName);
             }
             treeview.Nodes.Add(soundscenery);
 
